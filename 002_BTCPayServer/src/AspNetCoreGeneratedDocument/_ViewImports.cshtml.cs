@@ -14,7 +14,6 @@ namespace AspNetCoreGeneratedDocument
     using BTCPayServer.Models.AccountViewModels;
     using BTCPayServer.Models.ManageViewModels;
     using BTCPayServer.Models.StoreViewModels;
-    using BTCPayServer.Plugins.Neo.ViewModels;
     using BTCPayServer.Views;
     using BTCPayServer.Views.Account;
     using BTCPayServer.Views.Manage;

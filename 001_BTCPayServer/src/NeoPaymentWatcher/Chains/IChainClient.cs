@@ -122,6 +122,15 @@ namespace NeoPaymentWatcher.Chains
     /// <summary>Chain RPC fault — the node answered, but with an error or a reverted execution.</summary>
     public sealed class JsonRpcException : Exception
     {
+        public JsonRpcException(string method, int code, string? message, string? name, string? cause)
+            : base($"{method} failed: {message ?? name ?? "error " + code.ToString(CultureInfo.InvariantCulture)}")
+        {
+            Method = method;
+            Code = code;
+            Name = name;
+            Cause = cause;
+        }
+
         /// <summary>
         /// All four properties are get-only, so their values can only be set within this class.
         /// </summary>

@@ -15,7 +15,6 @@ using BTCPayServer.Payments;
 using BTCPayServer.Plugins.Chains.Payments;
 using BTCPayServer.Plugins.Chains.Services;
 using BTCPayServer.Abstractions.Contracts;
-using BTCPayServer.Plugins.Chains.Jobs;
 using BTCPayServer.Services;
 using BTCPayServer.Services.Rates;
 using Microsoft.Extensions.DependencyInjection;

@@ -10,7 +10,6 @@ using System.Globalization;
 using System.Numerics;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using NeoPaymentWatcher.Data;
 
 namespace NeoPaymentWatcher.Chains.Evm;
 

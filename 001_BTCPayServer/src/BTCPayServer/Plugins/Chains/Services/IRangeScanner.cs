@@ -2,7 +2,6 @@
  * Declares a cancellable scanner that takes a block range plus sets of watched keys and token
  * hashes and returns a ScannedRange.
  */
-using BTCPayServer.Plugins.Chains.Backend;
 
 namespace BTCPayServer.Plugins.Chains.Services;
 

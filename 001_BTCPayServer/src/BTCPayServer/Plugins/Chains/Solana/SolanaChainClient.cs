@@ -273,7 +273,7 @@ namespace BTCPayServer.Plugins.Chains.Solana
                     // One record per incoming transfer, told apart within the transaction by its
                     // account index, all credited to the same claimed key.
                     foreach (var received in payment.Incoming)
-                        transfers.Add(new TokenTransfer(TxHash: signature, received.AccountIndex, BlockHeight: slot, milliseconds, received.TokenHash, received.From, claimed, received.Amount));
+                        transfers.Add(new TokenTransfer(TxId: signature, received.AccountIndex, BlockIndex: slot, milliseconds, received.TokenHash, received.From, claimed, received.Amount));
                 }
             }
             // ToTime is the moment the scan ends, not the block time of slot to.
@@ -329,12 +329,12 @@ namespace BTCPayServer.Plugins.Chains.Solana
             {
                 // The two token programs.
                 var owner = Text(existing, "owner");
-                if (owner is SolanaPayTransaction.TokenProgram or SolanaPayTransaction.Token2022)
+                if (owner is SolanaAddress.TokenProgram or SolanaAddress.Token2022Program)
                     return new DestinationCheck(false,
                         $"{address} is a token account, not a wallet. Enter the address of the wallet that owns it; its token accounts are found from there.");
 
                 // Any owner other than the system program, or an executable account, is refused.
-                if (owner != SolanaPayTransaction.System || existing.TryGetProperty("executable", out var executable) && executable.ValueKind == JsonValueKind.True)
+                if (owner != SolanaAddress.SystemProgram || existing.TryGetProperty("executable", out var executable) && executable.ValueKind == JsonValueKind.True)
                     return new DestinationCheck(false, $"{address} belongs to a program; it is not a wallet that can be paid.");
             }
 
@@ -412,7 +412,7 @@ namespace BTCPayServer.Plugins.Chains.Solana
             if (accounts[0] is not { } sender)
                 return SolanaPreparedPayment.Refused($"This wallet holds no {Chain.NativeSymbol} on Solana {Chain.Network}.");
             // A transfer from the system program needs an account it owns.
-            if (Text(sender, "owner") != SolanaPayTransaction.System)
+            if (Text(sender, "owner") != SolanaAddress.SystemProgram)
                 return SolanaPreparedPayment.Refused("This account belongs to a program; only a plain wallet can pay from here.");
 
             // Taken as BigInteger so the sums below cannot wrap.
@@ -447,7 +447,7 @@ namespace BTCPayServer.Plugins.Chains.Solana
             var fresh = await RecentBlockhashAsync(ct);
             var transaction = SolanaPayTransaction.Transfer(from, recipient, amount, reference, fresh.Blockhash);
             // The transaction lives until the last block height its blockhash is valid for.
-            return new SolanaPreparedPayment(transaction, Error: null, fresh.LastValidBlockHeight);
+            return new SolanaPreparedPayment(transaction, Refusal: null, fresh.LastValidBlockHeight);
         }
 
         /// <summary>
@@ -472,7 +472,7 @@ namespace BTCPayServer.Plugins.Chains.Solana
             // moves no SOL.
             if (accounts[0] is not { } wallet || Lamports(wallet) < SignatureFee)
                 return SolanaPreparedPayment.Refused($"This wallet has no {Chain.NativeSymbol} for the network fee, about {Sol(SignatureFee)} {Chain.NativeSymbol}.");
-            if (Text(wallet, "owner") != SolanaPayTransaction.System)
+            if (Text(wallet, "owner") != SolanaAddress.SystemProgram)
                 return SolanaPreparedPayment.Refused("This account belongs to a program; only a plain wallet can pay from here.");
 
             // Not negative, because a balance below SignatureFee was refused just above.
@@ -514,7 +514,7 @@ namespace BTCPayServer.Plugins.Chains.Solana
                 method.TokenHash, destination, program, amount, (byte)method.Decimals, reference, fresh.Blockhash);
             // The block height is passed on so SignatureStateAsync can tell when this transaction
             // expires.
-            return new SolanaPreparedPayment(transaction, Error: null, fresh.LastValidBlockHeight);
+            return new SolanaPreparedPayment(transaction, Refusal: null, fresh.LastValidBlockHeight);
         }
 
         /// <summary>
@@ -821,7 +821,7 @@ namespace BTCPayServer.Plugins.Chains.Solana
                 return cached;
 
             var owner = await AccountAsync(mint, ct) is { } account ? Text(account, "owner") : null;
-            if (owner is not (SolanaPayTransaction.TokenProgram or SolanaPayTransaction.Token2022))
+            if (owner is not (SolanaAddress.TokenProgram or SolanaAddress.Token2022Program))
                 throw new InvalidOperationException($"{mint} is not a token on Solana {Chain.Network}.");
             return tokenPrograms[mint] = owner;
         }

@@ -7,9 +7,9 @@ public enum SolanaSignatureState
 {
     OnItsWay,
 
-    Paid,
+    Landed,
 
     Failed,
 
-    Gone,
+    Expired,
 }
