@@ -48,10 +48,9 @@ namespace BTCPayServer.Abstractions.Models
     }
 
     /// <summary>The host's services as a plug-in is handed them, with the services the host was started with.</summary>
-    public sealed class PluginServiceCollection(IServiceCollection services, IServiceProvider bootstrapServices) : ServiceCollection
+    public sealed class PluginServiceCollection(IServiceProvider bootstrapServices) : ServiceCollection
     {
         public IServiceProvider BootstrapServices { get; } = bootstrapServices;
-        public IServiceCollection Inner { get; } = services;
     }
 
     public sealed class StatusMessageModel
