@@ -97,7 +97,7 @@ public class HostController(StoreRepository stores, InvoiceRepository invoices, 
             {
                 prompt.PaymentMethodId, prompt.Currency, prompt.Destination, prompt.Error,
                 prompt.Calculate().Due, Details = prompt.Details?.ToString(), Checkout = Checkout(prompt),
-                PaymentLink = links.FirstOrDefault(l => l.PaymentMethodId.ToString() == prompt.PaymentMethodId)?.GetPaymentLink(prompt, Url)
+                PaymentLink = prompt.Error is not null ? null : links.FirstOrDefault(l => l.PaymentMethodId.ToString() == prompt.PaymentMethodId)?.GetPaymentLink(prompt, Url)
             }),
             Payments = invoice.GetPayments(false).Select(p => new
             {
@@ -107,8 +107,11 @@ public class HostController(StoreRepository stores, InvoiceRepository invoices, 
         });
     }
 
-    private CheckoutModel Checkout(PaymentPrompt prompt)
+    /// <summary>A prompt whose method was unavailable has no checkout, as in the host.</summary>
+    private CheckoutModel? Checkout(PaymentPrompt prompt)
     {
+        if (prompt.Error is not null)
+            return null;
         var model = new CheckoutModel();
         handlers.TryGetValue(new PaymentMethodId(prompt.PaymentMethodId), out var handler);
         foreach (var extension in checkouts.Where(c => c.PaymentMethodId.ToString() == prompt.PaymentMethodId))
