@@ -1,0 +1,124 @@
+// The host stand-in with the plug-in, started once for all tests on a free port, and a signed-in
+// browser for it. Database and node settings come from the environment (.ci/env).
+using System.Diagnostics;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using BTCPayServer;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+using Neo;
+using Neo.Wallets;
+using Xunit;
+
+namespace NeoPlugin.Tests;
+
+public sealed class HostFixture : IAsyncLifetime
+{
+    public WebApplication App { get; private set; }
+    public HttpClient Browser { get; private set; }
+
+    public async Task InitializeAsync()
+    {
+        App = Program.CreateApp(["--urls=http://127.0.0.1:0"], typeof(BTCPayServer.Plugins.Neo.NeoPlugin).Assembly);
+        await App.StartAsync();
+        var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        Browser = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url) };
+        (await Browser.PostAsync("login", new FormUrlEncodedContent([new("user", "owner")]))).EnsureSuccessStatusCode();
+    }
+
+    public async Task DisposeAsync() => await App.DisposeAsync();
+
+    public T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    public async Task<string> Page(string path) => await Browser.GetStringAsync(path);
+
+    /// <summary>Submits a form of the page at <paramref name="path"/> with its antiforgery token; returns the page shown after.</summary>
+    public async Task<string> Submit(string path, string action, params (string, string)[] fields)
+    {
+        var token = Regex.Match(await Page(path), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var response = await Browser.PostAsync(action, new FormUrlEncodedContent(
+            fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)).Append(new("__RequestVerificationToken", token))));
+        return WebUtility.HtmlDecode(await response.Content.ReadAsStringAsync());
+    }
+
+    public async Task<string> CreateStore() => await Json("stores", ("name", "shop"), "id");
+
+    public async Task<string> CreateInvoice(string storeId, decimal amount, string currency)
+        => await Json($"stores/{storeId}/invoices", ("amount", amount.ToString(System.Globalization.CultureInfo.InvariantCulture)), "id", ("currency", currency));
+
+    async Task<string> Json(string path, (string, string) field, string property, params (string, string)[] more)
+    {
+        var response = await Browser.PostAsync(path, new FormUrlEncodedContent(
+            more.Prepend(field).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2))));
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty(property).GetString()!;
+    }
+
+    public async Task<JsonElement> Invoice(string invoiceId)
+        => JsonDocument.Parse(await Browser.GetStringAsync($"api/invoices/{invoiceId}")).RootElement;
+
+    /// <summary>Reads the invoice until it is settled or the time is up.</summary>
+    public async Task<JsonElement> WaitSettled(string invoiceId)
+    {
+        var invoice = await Invoice(invoiceId);
+        for (var i = 0; i < 90 && invoice.GetProperty("status").GetString() != "Settled"; i++)
+        {
+            await Task.Delay(1000);
+            invoice = await Invoice(invoiceId);
+        }
+        return invoice;
+    }
+
+    /// <summary>Asks the node until the chain counts as available: reachable, with the listener in step.</summary>
+    public async Task WaitAvailable(string chainId)
+    {
+        var rpc = Get<BTCPayServer.Plugins.Chains.Services.ChainRpcProvider<BTCPayServer.Plugins.Neo.NeoPlugin>>();
+        for (var i = 0; i < 120; i++, await Task.Delay(1000))
+        {
+            await rpc.UpdateSummary(chainId, default);
+            if (rpc.Summaries[chainId].Available)
+                return;
+        }
+        Assert.Fail($"{chainId}: {rpc.Summaries[chainId].Error ?? "the listener is not in step"}");
+    }
+
+    public static string NewNeoAddress() => new UInt160(RandomNumberGenerator.GetBytes(20)).ToAddress(ProtocolSettings.Default.AddressVersion);
+
+    public static string NewEvmAddress() => "0x" + Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
+
+    /// <summary>Sends GAS on the neo-express chain from its genesis account.</summary>
+    public static string SendNeoGas(string amount, string to)
+    {
+        var tool = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet/tools/neoxp");
+        var start = new ProcessStartInfo(File.Exists(tool) ? tool : "neoxp", ["transfer", "--input", Environment.GetEnvironmentVariable("NEOEXPRESS_FILE")!, amount, "GAS", "genesis", to])
+        { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["DOTNET_ROLL_FORWARD"] = "Major";
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return Regex.Match(output, "0x[0-9a-f]{64}").Value is { Length: > 0 } tx ? tx : throw new InvalidOperationException(output);
+    }
+
+    /// <summary>Sends native GAS on the ganache chain from its first funded account.</summary>
+    public static async Task<string> SendNeoXGas(string weiHex, string to)
+    {
+        using var http = new HttpClient();
+        var accounts = await Rpc(http, "eth_accounts", "[]");
+        var from = accounts.GetProperty("result")[0].GetString();
+        var sent = await Rpc(http, "eth_sendTransaction", $"[{{\"from\":\"{from}\",\"to\":\"{to}\",\"value\":\"{weiHex}\"}}]");
+        return sent.GetProperty("result").GetString()!;
+    }
+
+    static async Task<JsonElement> Rpc(HttpClient http, string method, string parameters)
+    {
+        var body = new StringContent($"{{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"{method}\",\"params\":{parameters}}}", System.Text.Encoding.UTF8, "application/json");
+        var response = await http.PostAsync(Environment.GetEnvironmentVariable("NEOX_JSONRPC_URI"), body);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+}
+
+[CollectionDefinition("host")]
+public sealed class HostCollection : ICollectionFixture<HostFixture>;
