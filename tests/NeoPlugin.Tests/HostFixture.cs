@@ -60,11 +60,12 @@ public sealed class HostFixture : IAsyncLifetime
     public async Task<JsonElement> Invoice(string invoiceId)
         => JsonDocument.Parse(await Browser.GetStringAsync($"api/invoices/{invoiceId}")).RootElement;
 
-    /// <summary>Reads the invoice until it is settled or the time is up.</summary>
-    public async Task<JsonElement> WaitSettled(string invoiceId)
+    /// <summary>Reads the invoice until it is settled (or has a payment) or the time is up.</summary>
+    public async Task<JsonElement> WaitSettled(string invoiceId, bool anyPayment = false)
     {
         var invoice = await Invoice(invoiceId);
-        for (var i = 0; i < 90 && invoice.GetProperty("status").GetString() != "Settled"; i++)
+        for (var i = 0; i < 90 && invoice.GetProperty("status").GetString() != "Settled"
+            && !(anyPayment && invoice.GetProperty("payments").GetArrayLength() > 0); i++)
         {
             await Task.Delay(1000);
             invoice = await Invoice(invoiceId);
@@ -89,11 +90,11 @@ public sealed class HostFixture : IAsyncLifetime
 
     public static string NewEvmAddress() => "0x" + Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
 
-    /// <summary>Sends GAS on the neo-express chain from its genesis account.</summary>
-    public static string SendNeoGas(string amount, string to)
+    /// <summary>Sends GAS (or another asset) on the neo-express chain from its genesis account.</summary>
+    public static string SendNeoGas(string amount, string to, string asset = "GAS")
     {
         var tool = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet/tools/neoxp");
-        var start = new ProcessStartInfo(File.Exists(tool) ? tool : "neoxp", ["transfer", "--input", Environment.GetEnvironmentVariable("NEOEXPRESS_FILE")!, amount, "GAS", "genesis", to])
+        var start = new ProcessStartInfo(File.Exists(tool) ? tool : "neoxp", ["transfer", "--input", Environment.GetEnvironmentVariable("NEOEXPRESS_FILE")!, amount, asset, "genesis", to])
         { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["DOTNET_ROLL_FORWARD"] = "Major";
         using var process = Process.Start(start)!;

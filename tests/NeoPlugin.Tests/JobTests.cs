@@ -178,6 +178,22 @@ public sealed class JobTests(HostFixture host)
     }
 
     [Fact]
+    public async Task ShortAndWrongTokenTransfersLeaveTheInvoiceUnpaid()
+    {
+        var storeId = await host.CreateStore();
+        var address = HostFixture.NewNeoAddress();
+        await AddAddresses(storeId, "GAS-NEO", address);
+        await host.WaitAvailable("NEO");
+        var invoiceId = await host.CreateInvoice(storeId, 1.5m, "GAS");
+        HostFixture.SendNeoGas("1", address, "NEO");
+        HostFixture.SendNeoGas("0.5", address);
+        var invoice = await host.WaitSettled(invoiceId, anyPayment: true);
+        Assert.Equal("New", invoice.GetProperty("status").GetString());
+        Assert.Equal(0.5m, Assert.Single(invoice.GetProperty("payments").EnumerateArray()).GetProperty("value").GetDecimal());
+        Assert.Equal(1m, invoice.GetProperty("prompts")[0].GetProperty("due").GetDecimal());
+    }
+
+    [Fact]
     public async Task NeoXTransferIsDetectedAndLinkedToTheExplorer()
     {
         var storeId = await host.CreateStore();
