@@ -18,12 +18,27 @@ namespace NeoPlugin.Tests;
 
 public sealed class HostFixture : IAsyncLifetime
 {
+    /// <summary>
+    /// A token contract for the tests, hand-assembled: decimals() returns 6, symbol() "TOK", and
+    /// transfer(to, value) logs Transfer(caller, to, value) and returns true (it keeps no balances).
+    /// </summary>
+    const string TokenCode = "0x6100a561000f6000396100a56000f360003560e01c8063313ce5671461002b57806395d89b4114610036578063a9059cbb1461006a57600080fd5b600660005260206000f35b602060005260036020527f544f4b000000000000000000000000000000000000000000000000000000000060405260606000f35b602435600052600435337fddf252ad1be2c89b69c2b068fc378daa952ba7f163c4a11628f55a4df523b3ef60206000a3600160005260206000f3";
+
     public WebApplication App { get; private set; }
     public HttpClient Browser { get; private set; }
+    /// <summary>The test token on the Neo X chain, configured as TOK through NEOX_TOKENS.</summary>
+    public string Token { get; private set; }
 
     public async Task InitializeAsync()
     {
-        App = Program.CreateApp(["--urls=http://127.0.0.1:0"], typeof(BTCPayServer.Plugins.Neo.NeoPlugin).Assembly);
+        using (var http = new HttpClient())
+        {
+            var deploy = (await Rpc(http, "eth_sendTransaction", $"[{{\"from\":\"{await Funded(http)}\",\"data\":\"{TokenCode}\",\"gas\":\"0x100000\"}}]")).GetProperty("result").GetString();
+            for (var receipt = default(JsonElement); Token is null; await Task.Delay(500))
+                if ((receipt = (await Rpc(http, "eth_getTransactionReceipt", $"[\"{deploy}\"]")).GetProperty("result")).ValueKind == JsonValueKind.Object)
+                    Token = receipt.GetProperty("contractAddress").GetString();
+        }
+        App = Program.CreateApp(["--urls=http://127.0.0.1:0", $"--NEOX_TOKENS=TOK:{Token}:6"], typeof(BTCPayServer.Plugins.Neo.NeoPlugin).Assembly);
         await App.StartAsync();
         var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         Browser = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url) };
@@ -103,15 +118,19 @@ public sealed class HostFixture : IAsyncLifetime
         return Regex.Match(output, "0x[0-9a-f]{64}").Value is { Length: > 0 } tx ? tx : throw new InvalidOperationException(output);
     }
 
-    /// <summary>Sends native GAS on the ganache chain from its first funded account.</summary>
-    public static async Task<string> SendNeoXGas(string weiHex, string to)
+    /// <summary>Sends native GAS on the ganache chain from its first funded account, or calls a contract with data.</summary>
+    public static async Task<string> SendNeoXGas(string weiHex, string to, string data = "0x")
     {
         using var http = new HttpClient();
-        var accounts = await Rpc(http, "eth_accounts", "[]");
-        var from = accounts.GetProperty("result")[0].GetString();
-        var sent = await Rpc(http, "eth_sendTransaction", $"[{{\"from\":\"{from}\",\"to\":\"{to}\",\"value\":\"{weiHex}\"}}]");
+        var sent = await Rpc(http, "eth_sendTransaction", $"[{{\"from\":\"{await Funded(http)}\",\"to\":\"{to}\",\"value\":\"{weiHex}\",\"data\":\"{data}\"}}]");
         return sent.GetProperty("result").GetString()!;
     }
+
+    /// <summary>Sends units of the test token to an address.</summary>
+    public async Task<string> SendToken(long units, string to)
+        => await SendNeoXGas("0x0", Token, "0xa9059cbb" + to[2..].PadLeft(64, '0') + units.ToString("x").PadLeft(64, '0'));
+
+    static async Task<string> Funded(HttpClient http) => (await Rpc(http, "eth_accounts", "[]")).GetProperty("result")[0].GetString()!;
 
     static async Task<JsonElement> Rpc(HttpClient http, string method, string parameters)
     {

@@ -210,6 +210,23 @@ public sealed class JobTests(HostFixture host)
     }
 
     [Fact]
+    public async Task NeoXTokenTransferIsDetectedAndRecorded()
+    {
+        var storeId = await host.CreateStore();
+        var address = HostFixture.NewEvmAddress();
+        await AddAddresses(storeId, "TOK-NEOX", address);
+        await host.WaitAvailable("NEOX");
+        var invoiceId = await host.CreateInvoice(storeId, 2.5m, "TOK");
+        Assert.Equal(address, (await host.Invoice(invoiceId)).GetProperty("prompts")[0].GetProperty("destination").GetString());
+        var tx = await host.SendToken(2_500_000, address);
+        var invoice = await host.WaitSettled(invoiceId);
+        Assert.Equal("Settled", invoice.GetProperty("status").GetString());
+        var payment = Assert.Single(invoice.GetProperty("payments").EnumerateArray());
+        Assert.StartsWith(tx, payment.GetProperty("id").GetString());
+        Assert.Equal(2.5m, payment.GetProperty("value").GetDecimal());
+    }
+
+    [Fact]
     public async Task ConfiguredDecimalsAreCheckedAgainstTheContract()
     {
         var rpc = host.Get<ChainRpcProvider<Plugin>>();
