@@ -54,7 +54,8 @@ public class HostController(StoreRepository stores, InvoiceRepository invoices, 
         var excluded = store.GetStoreBlob();
         foreach (var (id, config) in store.GetPaymentMethodConfigs())
         {
-            if (excluded.IsExcluded(new PaymentMethodId(id)) || !handlers.TryGetValue(new PaymentMethodId(id), out var handler))
+            var methodId = new PaymentMethodId(id);
+            if (excluded.IsExcluded(methodId) || !handlers.TryGetValue(methodId, out var handler))
                 continue;
             var prompt = new PaymentPrompt { PaymentMethodId = id, ParentEntity = invoice };
             var context = new PaymentMethodContext(store, invoice, prompt, config!);

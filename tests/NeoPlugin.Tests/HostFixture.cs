@@ -60,16 +60,17 @@ public sealed class HostFixture : IAsyncLifetime
         return WebUtility.HtmlDecode(await response.Content.ReadAsStringAsync());
     }
 
-    public async Task<string> CreateStore() => await Json("stores", ("name", "shop"), "id");
+    public async Task<string> CreateStore() => await PostForId("stores", ("name", "shop"));
 
     public async Task<string> CreateInvoice(string storeId, decimal amount, string currency)
-        => await Json($"stores/{storeId}/invoices", ("amount", amount.ToString(System.Globalization.CultureInfo.InvariantCulture)), "id", ("currency", currency));
+        => await PostForId($"stores/{storeId}/invoices", ("amount", amount.ToString(System.Globalization.CultureInfo.InvariantCulture)), ("currency", currency));
 
-    async Task<string> Json(string path, (string, string) field, string property, params (string, string)[] more)
+    /// <summary>Posts a form to one of the stand-in's create actions and returns the id it answers with.</summary>
+    async Task<string> PostForId(string path, params (string, string)[] fields)
     {
         var response = await Browser.PostAsync(path, new FormUrlEncodedContent(
-            more.Prepend(field).Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2))));
-        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty(property).GetString()!;
+            fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2))));
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("id").GetString()!;
     }
 
     public async Task<JsonElement> Invoice(string invoiceId)

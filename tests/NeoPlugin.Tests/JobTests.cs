@@ -23,6 +23,17 @@ public sealed class JobTests(HostFixture host)
     async Task<string> AddAddresses(string storeId, string method, string addresses)
         => await host.Submit(MethodPage(storeId, method), MethodPage(storeId, method), ("Address", addresses), ("command", "add-addresses"));
 
+    /// <summary>A new store watching one new address for the method, once the method's chain is available.</summary>
+    async Task<(string StoreId, string Address)> StoreWatching(string method)
+    {
+        var chainId = method[(method.IndexOf('-') + 1)..];
+        var storeId = await host.CreateStore();
+        var address = chainId == "NEO" ? HostFixture.NewNeoAddress() : HostFixture.NewEvmAddress();
+        await AddAddresses(storeId, method, address);
+        await host.WaitAvailable(chainId);
+        return (storeId, address);
+    }
+
     [Fact]
     public async Task PluginStartsWithBothChainsAndTheirMethods()
     {
@@ -82,10 +93,7 @@ public sealed class JobTests(HostFixture host)
     [Fact]
     public async Task StorePageShowsAddressesAndTheNode()
     {
-        var storeId = await host.CreateStore();
-        var address = HostFixture.NewNeoAddress();
-        await AddAddresses(storeId, "GAS-NEO", address);
-        await host.WaitAvailable("NEO");
+        var (storeId, address) = await StoreWatching("GAS-NEO");
         var page = await host.Page(MethodPage(storeId, "GAS-NEO"));
         Assert.Contains(address, page);
         Assert.Contains("free", page);
@@ -135,10 +143,7 @@ public sealed class JobTests(HostFixture host)
     [Fact]
     public async Task InvoiceGetsAnUnclaimedAddressAndAPaymentLink()
     {
-        var storeId = await host.CreateStore();
-        var address = HostFixture.NewEvmAddress();
-        await AddAddresses(storeId, "GAS-NEOX", address);
-        await host.WaitAvailable("NEOX");
+        var (storeId, address) = await StoreWatching("GAS-NEOX");
         var prompt = (await host.Invoice(await host.CreateInvoice(storeId, 2, "GAS"))).GetProperty("prompts")[0];
         Assert.Equal(address, prompt.GetProperty("destination").GetString());
         Assert.Equal($"ethereum:{address}@12227332?value=2000000000000000000", prompt.GetProperty("paymentLink").GetString());
@@ -151,10 +156,7 @@ public sealed class JobTests(HostFixture host)
     [Fact]
     public async Task NeoN3TransferIsDetectedAndRecordedOnce()
     {
-        var storeId = await host.CreateStore();
-        var address = HostFixture.NewNeoAddress();
-        await AddAddresses(storeId, "GAS-NEO", address);
-        await host.WaitAvailable("NEO");
+        var (storeId, address) = await StoreWatching("GAS-NEO");
         var invoiceId = await host.CreateInvoice(storeId, 1.5m, "GAS");
         Assert.Equal(address, (await host.Invoice(invoiceId)).GetProperty("prompts")[0].GetProperty("destination").GetString());
         var tx = HostFixture.SendNeoGas("1.5", address);
@@ -180,10 +182,7 @@ public sealed class JobTests(HostFixture host)
     [Fact]
     public async Task ShortAndWrongTokenTransfersLeaveTheInvoiceUnpaid()
     {
-        var storeId = await host.CreateStore();
-        var address = HostFixture.NewNeoAddress();
-        await AddAddresses(storeId, "GAS-NEO", address);
-        await host.WaitAvailable("NEO");
+        var (storeId, address) = await StoreWatching("GAS-NEO");
         var invoiceId = await host.CreateInvoice(storeId, 1.5m, "GAS");
         HostFixture.SendNeoGas("1", address, "NEO");
         HostFixture.SendNeoGas("0.5", address);
@@ -196,10 +195,7 @@ public sealed class JobTests(HostFixture host)
     [Fact]
     public async Task NeoXTransferIsDetectedAndLinkedToTheExplorer()
     {
-        var storeId = await host.CreateStore();
-        var address = HostFixture.NewEvmAddress();
-        await AddAddresses(storeId, "GAS-NEOX", address);
-        await host.WaitAvailable("NEOX");
+        var (storeId, address) = await StoreWatching("GAS-NEOX");
         var invoiceId = await host.CreateInvoice(storeId, 2, "GAS");
         var tx = await HostFixture.SendNeoXGas("0x1bc16d674ec80000", address);
         var invoice = await host.WaitSettled(invoiceId);
@@ -212,10 +208,7 @@ public sealed class JobTests(HostFixture host)
     [Fact]
     public async Task NeoXTokenTransferIsDetectedAndRecorded()
     {
-        var storeId = await host.CreateStore();
-        var address = HostFixture.NewEvmAddress();
-        await AddAddresses(storeId, "TOK-NEOX", address);
-        await host.WaitAvailable("NEOX");
+        var (storeId, address) = await StoreWatching("TOK-NEOX");
         var invoiceId = await host.CreateInvoice(storeId, 2.5m, "TOK");
         Assert.Equal(address, (await host.Invoice(invoiceId)).GetProperty("prompts")[0].GetProperty("destination").GetString());
         var tx = await host.SendToken(2_500_000, address);
