@@ -29,11 +29,14 @@ namespace BTCPayServer;
 
 public static class Program
 {
+    const string ServerAdminRole = "ServerAdmin";
+
     public static Task Main(string[] args) => CreateApp(args).RunAsync();
 
     /// <summary>
     /// The host with the plug-ins of the given assemblies, or else of the dll the "plugin" setting names.
-    /// Settings: postgres (connection string), network (mainnet, testnet or regtest), urls.
+    /// Settings: postgres (connection string), network (mainnet, testnet or regtest), urls, admin (the user
+    /// who may change server settings).
     /// </summary>
     public static WebApplication CreateApp(string[] args, params Assembly[] plugins)
     {
@@ -64,7 +67,7 @@ public static class Program
             .AddCookie(AuthenticationSchemes.Cookie, options => options.LoginPath = "/login");
         services.AddAuthorization(options =>
         {
-            options.AddPolicy(Policies.CanModifyServerSettings, policy => policy.RequireAuthenticatedUser());
+            options.AddPolicy(Policies.CanModifyServerSettings, policy => policy.RequireRole(ServerAdminRole));
             options.AddPolicy(Policies.CanModifyStoreSettings, policy => policy.AddRequirements(new StoreOwnerRequirement()));
         });
 
@@ -88,9 +91,12 @@ public static class Program
         app.UseAuthorization();
         app.MapGet("/login", () => Results.Content(
             "<form method=\"post\"><input name=\"user\" placeholder=\"user\"><button>Sign in</button></form>", "text/html"));
+        var admin = builder.Configuration["admin"] ?? "admin";
         app.MapPost("/login", async (HttpContext http, [Microsoft.AspNetCore.Mvc.FromForm] string user) =>
         {
             var identity = new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, user), new Claim(ClaimTypes.Name, user)], AuthenticationSchemes.Cookie);
+            if (user == admin)
+                identity.AddClaim(new Claim(ClaimTypes.Role, ServerAdminRole));
             await http.SignInAsync(AuthenticationSchemes.Cookie, new ClaimsPrincipal(identity));
             return Results.Redirect("/server");
         }).DisableAntiforgery();

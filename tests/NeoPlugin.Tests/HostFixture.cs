@@ -40,9 +40,16 @@ public sealed class HostFixture : IAsyncLifetime
         }
         App = Program.CreateApp(["--urls=http://127.0.0.1:0", $"--NEOX_TOKENS=TOK:{Token}:6"], typeof(BTCPayServer.Plugins.Neo.NeoPlugin).Assembly);
         await App.StartAsync();
+        Browser = await SignIn("admin");
+    }
+
+    /// <summary>A browser signed in to the host as <paramref name="user"/>.</summary>
+    public async Task<HttpClient> SignIn(string user)
+    {
         var url = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        Browser = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url) };
-        (await Browser.PostAsync("login", new FormUrlEncodedContent([new("user", "owner")]))).EnsureSuccessStatusCode();
+        var browser = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(url) };
+        (await browser.PostAsync("login", new FormUrlEncodedContent([new("user", user)]))).EnsureSuccessStatusCode();
+        return browser;
     }
 
     public async Task DisposeAsync() => await App.DisposeAsync();
@@ -52,10 +59,12 @@ public sealed class HostFixture : IAsyncLifetime
     public async Task<string> Page(string path) => await Browser.GetStringAsync(path);
 
     /// <summary>Submits a form of the page at <paramref name="path"/> with its antiforgery token; returns the page shown after.</summary>
-    public async Task<string> Submit(string path, string action, params (string, string)[] fields)
+    public Task<string> Submit(string path, string action, params (string, string)[] fields) => Submit(Browser, path, action, fields);
+
+    public static async Task<string> Submit(HttpClient browser, string path, string action, params (string, string)[] fields)
     {
-        var token = Regex.Match(await Page(path), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-        var response = await Browser.PostAsync(action, new FormUrlEncodedContent(
+        var token = Regex.Match(await browser.GetStringAsync(path), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var response = await browser.PostAsync(action, new FormUrlEncodedContent(
             fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)).Append(new("__RequestVerificationToken", token))));
         return WebUtility.HtmlDecode(await response.Content.ReadAsStringAsync());
     }

@@ -71,6 +71,9 @@ public sealed class JobTests(HostFixture host)
     public async Task ServerSettingsOverrideTheNodeAndADownNodeIsReported()
     {
         var rpc = host.Get<ChainRpcProvider<Plugin>>();
+        // A signed-in user who is not the administrator cannot open or submit the form.
+        await Assert.ThrowsAsync<HttpRequestException>(async () => await HostFixture.Submit(await host.SignIn("owner"), "server/neo/NEO", "server/neo/NEO", ("JsonRpcUri", "http://127.0.0.1:9")));
+        Assert.DoesNotContain("value=\"http://127.0.0.1:9\"", await host.Page("server/neo/NEO"));
         var page = await host.Submit("server/neo/NEO", "server/neo/NEO", ("JsonRpcUri", "http://127.0.0.1:9"));
         try
         {
@@ -88,6 +91,10 @@ public sealed class JobTests(HostFixture host)
         await rpc.UpdateSummary("NEO", default);
         Assert.True(rpc.Summaries["NEO"].RpcAvailable);
         Assert.True(rpc.Summaries["NEO"].LatestBlockOnNode > 0);
+        // A node that answers but whose chain is not read up to its tip is not available.
+        rpc.Summaries["NEO"].Synced = false;
+        Assert.False(host.Get<IEnumerable<BTCPayServer.Abstractions.Contracts.ISyncSummaryProvider>>().Single().AllAvailable());
+        await rpc.UpdateSummary("NEO", default);
     }
 
     [Fact]

@@ -111,11 +111,10 @@ namespace NeoPaymentWatcher.Chains
         /// known", which just leaves the carrier alone.</summary>
         Task<long?> GetBlockTimeAsync(uint index, CancellationToken ct) => Task.FromResult<long?>(null);
 
-        /// <summary>A read-only query failed in a way that fixing the config won't fix — a canned HTTP status that isn't
-        /// the request's fault (404 / 429 / 5xx, what a public gateway returns in place of a real JSON-RPC answer) or an
-        /// unparseable body. The caller should try another of the user's nodes; <see cref="JsonRpcException"/>, a
-        /// contract fault, does <em>not</em> raise this — that's the node's answer, there's nothing to retry. Default
-        /// <see langword="false"/>: a chain with no read fallback keeps "fix the URL" as its error.</summary>
+        /// <summary>Moves the client on to another of the configured nodes, when the node in use stands still or is
+        /// behind its chain; <see langword="false"/> when there is no other node. A failed call already moves on inside the
+        /// client, and a <see cref="JsonRpcException"/>, the node's own answer, is not retried. Default
+        /// <see langword="false"/>: a chain with no other node keeps the one it has.</summary>
         bool UseAnotherNode() => false;
     }
 

@@ -16,6 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace BTCPayServer.Plugins.Chains.Controllers;
 
+[Authorize(Policy = Policies.CanModifyServerSettings, AuthenticationSchemes = AuthenticationSchemes.Cookie)]
 public abstract class ChainServerControllerBase<TPlugin> : Controller where TPlugin : class
 {
     /// <summary>

@@ -25,7 +25,7 @@ public sealed class ChainSyncSummaryProvider<TPlugin> : ISyncSummaryProvider whe
     /// All over an empty collection is true, so when there are no summaries every node counts as
     /// available.
     /// </summary>
-    public bool AllAvailable() => rpc.Summaries.All(pair => pair.Value.RpcAvailable);
+    public bool AllAvailable() => rpc.Summaries.All(pair => pair.Value.Available);
 
     public IEnumerable<ISyncStatus> GetStatuses() =>
         rpc.Summaries.Select(pair => new ChainSyncStatus
