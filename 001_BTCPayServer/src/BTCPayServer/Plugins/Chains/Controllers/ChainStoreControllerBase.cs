@@ -11,6 +11,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using BTCPayServer.Abstractions.Constants;
 using BTCPayServer.Abstractions.Extensions;
 using BTCPayServer.Abstractions.Models;
 using BTCPayServer.Abstractions.TagHelpers;
@@ -31,6 +32,7 @@ namespace BTCPayServer.Plugins.Chains.Controllers
     /// <summary>
     /// TPlugin only picks which plugin context and RPC provider are resolved from the container.
     /// </summary>
+    [Authorize(Policy = Policies.CanModifyStoreSettings, AuthenticationSchemes = AuthenticationSchemes.Cookie)]
     public abstract class ChainStoreControllerBase<TPlugin> : Controller where TPlugin : class
     {
         /// <summary>
