@@ -5,6 +5,7 @@
  */
 using System.Globalization;
 using System.Numerics;
+using NeoPaymentWatcher.Services;
 
 namespace NeoPaymentWatcher.Chains;
 
@@ -55,8 +56,8 @@ public static class PaymentUris
         // 0x.
         return token.Hash switch
         {
-            "0xef4073a0f2b305a38ec4050e4d3d28bc40ea63f5" => "neo",
-            "0xd2a4cff31913016155e38e474a2c06d08be276cf" => "gas",
+            TokenRegistry.NeoHash => "neo",
+            TokenRegistry.GasHash => "gas",
             _ => token.Hash.StartsWith("0x", StringComparison.Ordinal) ? token.Hash[2..] : token.Hash
         };
     }

@@ -111,7 +111,7 @@ public static class ConfiguredTokens
         var name = parts[0];
         var code = name.ToUpperInvariant();
         if (!IsCurrencyCode(code))
-            return $"the code must be 2 to {10} letters and digits and start with a letter";
+            return "the code must be 2 to 10 letters and digits and start with a letter";
         // The server's own codes, such as USD, BTC or SATS, are refused even as token codes.
         if (ServerCurrencies.Value.All.Contains(code))
             return $"{code} is a currency BTCPay Server already has, and the token would be priced as that currency; give the token another code";

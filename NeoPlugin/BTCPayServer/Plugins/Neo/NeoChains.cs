@@ -9,6 +9,7 @@
 using BTCPayServer.Plugins.Chains;
 using Microsoft.Extensions.Configuration;
 using NBitcoin;
+using NeoPaymentWatcher.Services;
 
 namespace BTCPayServer.Plugins.Neo;
 
@@ -86,7 +87,7 @@ public static class NeoChains
                 Currency = "GAS",
                 CurrencyName = "Neo GAS",
                 DisplayName = Name("GAS", "Neo N3", mainnet),
-                TokenHash = "0xd2a4cff31913016155e38e474a2c06d08be276cf",
+                TokenHash = TokenRegistry.GasHash,
                 Decimals = 8,
                 Divisibility = 8,
                 RateRules = GasRateRules
@@ -96,7 +97,7 @@ public static class NeoChains
                 Currency = "NEO",
                 CurrencyName = "Neo",
                 DisplayName = Name("NEO", "Neo N3", mainnet),
-                TokenHash = "0xef4073a0f2b305a38ec4050e4d3d28bc40ea63f5",
+                TokenHash = TokenRegistry.NeoHash,
                 Decimals = 0,
                 Divisibility = 0,
                 RateRules = NeoRateRules

@@ -137,7 +137,7 @@ public class EvmChainClient : IChainClient
     protected static object?[] TransferTopics(IReadOnlySet<string> watchedKeys)
         => new object?[]
         {
-            "0xddf252ad1be2c89b69c2b068fc378daa952ba7f163c4a11628f55a4df523b3ef",
+            EvmTransfers.TransferTopic,
             null,
             watchedKeys.Select(EvmHex.AddressTopic).ToArray()
         };

@@ -28,7 +28,7 @@ public static class SolanaPayTransaction
         byte[] data = new byte[12];
         BinaryPrimitives.WriteUInt32LittleEndian(data, SystemTransfer);
         BinaryPrimitives.WriteUInt64LittleEndian(data.AsSpan(4), lamports);
-        return Serialize([payer, recipient, reference, "11111111111111111111111111111111"], 2, recentBlockhash, 3, [0, 1, 2], data);
+        return Serialize([payer, recipient, reference, SolanaAddress.SystemProgram], 2, recentBlockhash, 3, [0, 1, 2], data);
     }
 
     /// <summary>
