@@ -78,7 +78,7 @@ public static class ChainDefaults
             {
                 var configured = configuration.GetOrDefault<string?>(settingKey, null);
                 // A blank setting counts as absent, and the method keeps its compiled hash.
-                if (configured is not null && !string.IsNullOrWhiteSpace(configured))
+                if (!string.IsNullOrWhiteSpace(configured))
                 {
                     if (!TryNormalizeContract(chain, configured, out var contract))
                     {

@@ -38,8 +38,8 @@ namespace BTCPayServer.Plugins.Chains
             services.AddHostedService<ChainListener<TPlugin>>();
             services.AddSingleton<ISyncSummaryProvider, ChainSyncSummaryProvider<TPlugin>>();
 
-            var pegs = new System.Collections.Generic.Dictionary<string, PaymentMethodDefinition>(StringComparer.Ordinal);
-            var rateRules = new System.Collections.Generic.List<string>();
+            var pegs = new Dictionary<string, PaymentMethodDefinition>(StringComparer.Ordinal);
+            var rateRules = new List<string>();
             // Both loops share one body, and a foreach variable is fresh on every pass, so each
             // factory lambda below captures its own chain and method.
             foreach (var chain in definition.Chains)
@@ -64,10 +64,10 @@ namespace BTCPayServer.Plugins.Chains
                 services.AddSingleton<ICheckoutModelExtension>((provider) => ActivatorUtilities.CreateInstance<ChainCheckoutModelExtension>(provider, paymentMethodId, chain.CryptoImagePath, method.Currency));
             }
             foreach (var peg in pegs.Values)
-            services.AddCurrencyData(new CurrencyData
-            {
-                Code = peg.Currency, Name = peg.CurrencyName, Symbol = peg.Currency, Divisibility = peg.Divisibility, Crypto = true
-            });
+                services.AddCurrencyData(new CurrencyData
+                {
+                    Code = peg.Currency, Name = peg.CurrencyName, Symbol = peg.Currency, Divisibility = peg.Divisibility, Crypto = true
+                });
             // With no rules at all, no DefaultRules is registered rather than an empty one.
             if (rateRules.Count > 0)
                 services.AddSingleton(new DefaultRules(rateRules.ToArray()));

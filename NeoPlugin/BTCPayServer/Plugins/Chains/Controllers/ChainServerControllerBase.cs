@@ -50,7 +50,7 @@ public abstract class ChainServerControllerBase<TPlugin> : Controller where TPlu
         var defaults = context.Default(chain.Id);
         var jsonRpcUri = model.JsonRpcUri?.Trim();
         if (!string.IsNullOrEmpty(jsonRpcUri) &&
-            !(System.Uri.TryCreate(jsonRpcUri, System.UriKind.Absolute, out var uri) &&
+            !(Uri.TryCreate(jsonRpcUri, UriKind.Absolute, out var uri) &&
               uri.Scheme is "http" or "https"))
             ModelState.AddModelError(nameof(model.JsonRpcUri), "Enter an absolute http or https URL, or leave the field empty for the default nodes.");
         // On failure the display fields are refilled from the chain and its defaults before the

@@ -71,7 +71,7 @@ namespace BTCPayServer.Plugins.Chains.Controllers
             // below falls back to false or null.
             rpc.Summaries.TryGetValue(chain.Id, out var node);
             var client = rpc.GetClient(chain.Id);
-            var addresses = new System.Collections.Generic.List<EditChainPaymentMethodViewModel.AddressViewModel>();
+            var addresses = new List<EditChainPaymentMethodViewModel.AddressViewModel>();
             // Notes are fetched one address at a time, and the list keeps the config's order.
             foreach (var address in p.Addresses)
             {
@@ -238,7 +238,7 @@ namespace BTCPayServer.Plugins.Chains.Controllers
                 if (!ModelState.IsValid)
                     return await GetStorePaymentMethod(paymentMethodId);
 
-                var changes = new System.Collections.Generic.List<string>();
+                var changes = new List<string>();
                 // Enabling marks the config activated; disabling leaves that mark as it was.
                 if (input.Enabled)
                     config.MarkActivated();

@@ -391,9 +391,8 @@ public sealed class NearChainClient : IChainClient, Services.IRangeScanner, Serv
         }
         // The grouping key leaves out the id, so candidates that agree on sender, receiver, token,
         // amount and memo count once.
-        var result = found.GroupBy(c => (c.From, c.To, c.Token, c.Amount, c.Memo))
+        return found.GroupBy(c => (c.From, c.To, c.Token, c.Amount, c.Memo))
             .Select(g => g.OrderByDescending(c => c.IsTransaction).First()).ToList();
-        return result;
     }
 
     private async Task AddChunkCandidatesAsync(JsonElement block, List<NearCandidate> found,

@@ -54,7 +54,7 @@ public sealed class AddressAllocator
     /// Each method creates its own contexts from this factory, so no context or tracked entity
     /// lives between calls.
     /// </summary>
-    private readonly BTCPayServer.Data.ApplicationDbContextFactory _contextFactory;
+    private readonly ApplicationDbContextFactory _contextFactory;
 
     /// <summary>
     /// Sweep reads and writes this map, keyed by payment method id with ordinal comparison; it
@@ -62,7 +62,7 @@ public sealed class AddressAllocator
     /// </summary>
     private readonly ConcurrentDictionary<string, DateTimeOffset> _lastSweep;
 
-    public AddressAllocator(BTCPayServer.Data.ApplicationDbContextFactory factory)
+    public AddressAllocator(ApplicationDbContextFactory factory)
     {
         _contextFactory = factory;
         // The rest after a payment starts equal to the reuse grace, 15 minutes, and can be changed
@@ -228,7 +228,7 @@ public sealed class AddressAllocator
     /// Reads the chain's listener state row and returns its last block index, or null when the row
     /// is missing or deserialises to null.
     /// </summary>
-    private static async Task<long?> Checkpoint(BTCPayServer.Data.ApplicationDbContext context, ChainDefinition chain)
+    private static async Task<long?> Checkpoint(ApplicationDbContext context, ChainDefinition chain)
     {
         var id = ChainStateStore.ListenerStateKey(chain);
         var row = await context.Settings.AsNoTracking().SingleOrDefaultAsync(s => s.Id == id);
@@ -319,7 +319,7 @@ public sealed class AddressAllocator
     /// <summary>
     /// The claims the chain's other payment methods hold on the given address keys, looked up by key.
     /// </summary>
-    private static async Task<ILookup<string, Claim>> ClaimsInOtherCurrencies(BTCPayServer.Data.ApplicationDbContext context, PaymentMethodId[] others, IEnumerable<string> keys)
+    private static async Task<ILookup<string, Claim>> ClaimsInOtherCurrencies(ApplicationDbContext context, PaymentMethodId[] others, IEnumerable<string> keys)
     {
         // Every key crossed with every other payment method: 3 keys and 2 other methods give 6
         // ids; with no ids the query is skipped.
@@ -344,7 +344,7 @@ public sealed class AddressAllocator
     /// Stops at the first held claim; each check may run two queries, for the invoice and for its
     /// payments.
     /// </summary>
-    private async Task<bool> AnyHeld(BTCPayServer.Data.ApplicationDbContext context, IEnumerable<Claim> claims, DateTimeOffset now)
+    private async Task<bool> AnyHeld(ApplicationDbContext context, IEnumerable<Claim> claims, DateTimeOffset now)
     {
         foreach (var claim in claims)
         {
@@ -474,7 +474,7 @@ public sealed class AddressAllocator
     /// <see cref="ReuseGrace"/> plus <see cref="SweepAfter"/>, at most once per <see cref="SweepInterval"/>
     /// for each payment method.
     /// </summary>
-    private async Task Sweep(BTCPayServer.Data.ApplicationDbContext context, PaymentMethodId pmi, DateTimeOffset now)
+    private async Task Sweep(ApplicationDbContext context, PaymentMethodId pmi, DateTimeOffset now)
     {
         var sweepKey = pmi.ToString();
         // The timestamp is stored before deleting, so a failed delete still waits a full interval
@@ -505,7 +505,7 @@ public sealed class AddressAllocator
     /// An address stays held while its invoice can still be paid, and also while a recent payment
     /// is resting on it.
     /// </summary>
-    private async Task<bool> IsHeld(BTCPayServer.Data.ApplicationDbContext context, Claim claim, DateTimeOffset now)
+    private async Task<bool> IsHeld(ApplicationDbContext context, Claim claim, DateTimeOffset now)
     {
         if (await IsReserved(context, claim, now))
             return true;
@@ -515,7 +515,7 @@ public sealed class AddressAllocator
     /// <summary>
     /// Whether a payment reached this invoice recently enough to keep the address with it.
     /// </summary>
-    private async Task<bool> Rests(BTCPayServer.Data.ApplicationDbContext context, string invoiceId, DateTimeOffset now)
+    private async Task<bool> Rests(ApplicationDbContext context, string invoiceId, DateTimeOffset now)
     {
         // Zero or a negative rest turns the payment check off, with no query.
         if (RestAfterPayment <= TimeSpan.Zero)
@@ -537,7 +537,7 @@ public sealed class AddressAllocator
     internal static bool StillRests(DateTimeOffset? lastPayment, TimeSpan rest, DateTimeOffset now)
         => lastPayment is DateTimeOffset payment && payment + rest > now;
 
-    private static async Task<bool> IsReserved(BTCPayServer.Data.ApplicationDbContext context, Claim claim, DateTimeOffset now)
+    private static async Task<bool> IsReserved(ApplicationDbContext context, Claim claim, DateTimeOffset now)
     {
         // Loads the invoice itself, since its blob carries the current status and expiration.
         var invoice = await context.Invoices

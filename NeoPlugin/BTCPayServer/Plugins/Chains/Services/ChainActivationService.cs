@@ -109,7 +109,7 @@ public sealed class ChainActivationService<TPlugin> : IDisposable where TPlugin 
     {
         // Pairs each chain id with its store payment method id, so the store loop can skip chains
         // that are already found.
-        var pairs = context.PaymentMethods.Select(pair => (pair.Item1.Id, pair.Item1.PaymentMethodId(pair.Item2))).ToArray();
+        var pairs = context.PaymentMethods.Select(pair => (pair.Chain.Id, pair.Chain.PaymentMethodId(pair.Method))).ToArray();
         var totalChains = context.Chains.Count;
         var activated = new HashSet<string>(StringComparer.Ordinal);
         var allStores = await stores.GetStores();

@@ -396,7 +396,7 @@ public sealed class ChainListener<TPlugin> : IHostedService where TPlugin : clas
     /// <summary>
     /// The time of the node's newest block, or <c>null</c> when the node cannot give it.
     /// </summary>
-    private static async Task<long?> NewestBlockTime(NeoPaymentWatcher.Chains.IChainClient client, long height, CancellationToken token)
+    private static async Task<long?> NewestBlockTime(IChainClient client, long height, CancellationToken token)
     {
         try
         {

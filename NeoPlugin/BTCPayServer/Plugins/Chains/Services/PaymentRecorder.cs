@@ -145,7 +145,7 @@ public sealed class PaymentRecorder
             return null;
         }
 
-        (long After, long Block)? mark = claim.AfterBlock is { } after ? (after, (long) transfer.BlockIndex) : null;
+        (long After, long Block)? mark = claim.AfterBlock is { } after ? (after, transfer.BlockIndex) : null;
         // Without AfterBlock the mark is null and the check falls back to comparing times; a
         // non-null Reference selects the looser rule that checks only the monitoring window.
         if (InPaymentWindow(invoice.Status, invoice.InvoiceTime, invoice.MonitoringExpiration, when, claim.Reference != null, mark))

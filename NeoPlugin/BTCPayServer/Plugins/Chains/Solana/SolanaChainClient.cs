@@ -394,10 +394,9 @@ namespace BTCPayServer.Plugins.Chains.Solana
             var amount = (ulong)units;
 
             // The payer's form from, not the raw payer text, goes into the transaction.
-            var prepared = method.IsNative
+            return method.IsNative
                 ? await PrepareNativeAsync(from, recipient, amount, reference, ct)
                 : await PrepareTokenAsync(from, recipient, method, amount, reference, ct);
-            return prepared;
         }
 
         /// <summary>
