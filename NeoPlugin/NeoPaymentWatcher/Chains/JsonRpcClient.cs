@@ -96,7 +96,7 @@ public sealed class JsonRpcClient(string[] urls, ILogger logger, Func<JsonRpcCli
 
             try
             {
-                var reason = await this.PutCheckAsync(index, ct);
+                var reason = await this.RunCheckAsync(index, ct);
 
                 if (reason is null)
                 {
@@ -226,7 +226,7 @@ public sealed class JsonRpcClient(string[] urls, ILogger logger, Func<JsonRpcCli
         if (passed != 0 && Environment.TickCount64 - passed < CheckStandsMs)
             return;
 
-        var error = await this.PutCheckAsync(index, ct);
+        var error = await this.RunCheckAsync(index, ct);
 
         // The refusal becomes an exception so the failover loop treats a refused node like one
         // that is down.
@@ -238,7 +238,7 @@ public sealed class JsonRpcClient(string[] urls, ILogger logger, Func<JsonRpcCli
     /// Runs the check of one node, records when it passed and returns null when it passed, otherwise the
     /// reason it was refused.
     /// </summary>
-    private async Task<string?> PutCheckAsync(int index, CancellationToken ct)
+    private async Task<string?> RunCheckAsync(int index, CancellationToken ct)
     {
         string? result;
 
@@ -286,7 +286,7 @@ public sealed class JsonRpcClient(string[] urls, ILogger logger, Func<JsonRpcCli
 
         // The content is parsed from the stream instead of being read into one string first.
         await using var stream = await response.Content.ReadAsStreamAsync(ct);
-        using JsonDocument document = await JsonExceptionIfNotSuccess(stream, response, ct);
+        using JsonDocument document = await ParseBodyAsync(stream, response, ct);
 
         // The error member is checked before the status code, so a node answering with an error
         // object under an HTTP failure status still raises a JsonRpcException with its code and
@@ -304,7 +304,7 @@ public sealed class JsonRpcClient(string[] urls, ILogger logger, Func<JsonRpcCli
     }
 
     /// <summary>An unparseable body under a failure status is reported as that failure status.</summary>
-    private static async Task<JsonDocument> JsonExceptionIfNotSuccess(Stream stream, HttpResponseMessage response, CancellationToken ct)
+    private static async Task<JsonDocument> ParseBodyAsync(Stream stream, HttpResponseMessage response, CancellationToken ct)
     {
         // A body that fails to parse under a success status is rethrown as the JsonException
         // itself.
@@ -337,7 +337,7 @@ public sealed class JsonRpcClient(string[] urls, ILogger logger, Func<JsonRpcCli
         using var response = await this.http.PostAsJsonAsync(url, requests, ct);
 
         await using var stream = await response.Content.ReadAsStreamAsync(ct);
-        using JsonDocument document = await JsonExceptionIfNotSuccess(stream, response, ct);
+        using JsonDocument document = await ParseBodyAsync(stream, response, ct);
         var root = document.RootElement;
 
         // An object with an error in place of an array means the node rejected the batch as a

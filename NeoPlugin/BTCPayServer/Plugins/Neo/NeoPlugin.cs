@@ -30,10 +30,10 @@ public class NeoPlugin : BaseBTCPayServerPlugin
 
     public override void Execute(IServiceCollection services)
     {
-        // Service resolution requires the NBXplorer network provider.
-        var bootstrap = ((PluginServiceCollection)services).BootstrapServices;
         // The cast throws InvalidCastException unless the host passes a PluginServiceCollection.
-        // The network type decides whether both chains get mainnet or testnet values.
+        var bootstrap = ((PluginServiceCollection)services).BootstrapServices;
+        // Service resolution requires the NBXplorer network provider. The network type decides
+        // whether both chains get mainnet or testnet values.
         services.AddChainPaymentPlugin<NeoPlugin>(NeoChains.Definition(
             bootstrap.GetRequiredService<NBXplorerNetworkProvider>().NetworkType,
             bootstrap.GetRequiredService<IConfiguration>()));

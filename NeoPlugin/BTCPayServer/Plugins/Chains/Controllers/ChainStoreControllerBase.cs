@@ -62,10 +62,10 @@ namespace BTCPayServer.Plugins.Chains.Controllers
             var config = store.GetPaymentMethodConfig<ChainPaymentMethodConfig>(paymentMethodId, handlers);
             // A missing config means the method was never set up; the default is only used for
             // display, and Enabled below still tests config itself.
-            var p = config ?? new();
+            var current = config ?? new();
             // Used addresses are looked up once for the whole list; Available is simply "not in
             // that set".
-            var usedAddresses = await Get<AddressAllocator>().GetUsedAddresses(chain, p.Addresses);
+            var usedAddresses = await Get<AddressAllocator>().GetUsedAddresses(chain, current.Addresses);
             var rpc = Get<ChainRpcProvider<TPlugin>>();
             // node stays null when the provider has no summary for this chain, so every node field
             // below falls back to false or null.
@@ -73,7 +73,7 @@ namespace BTCPayServer.Plugins.Chains.Controllers
             var client = rpc.GetClient(chain.Id);
             var addresses = new List<EditChainPaymentMethodViewModel.AddressViewModel>();
             // Notes are fetched one address at a time, and the list keeps the config's order.
-            foreach (var address in p.Addresses)
+            foreach (var address in current.Addresses)
             {
                 addresses.Add(new()
                 {
@@ -99,11 +99,11 @@ namespace BTCPayServer.Plugins.Chains.Controllers
                 Currency = definition.Currency,
                 IsEvm = chain.IsEvm,
                 IsNear = chain.IsNear,
-                SharesAddresses = ChainPaymentMethodHandler<TPlugin>.SharesAddresses(chain, p.PaymentLinkFormat),
+                SharesAddresses = ChainPaymentMethodHandler<TPlugin>.SharesAddresses(chain, current.PaymentLinkFormat),
                 // Always empty: entering an address is how addresses are made known to the plugin.
                 Address = "",
                 Enabled = config != null && !excluded.Match(paymentMethodId),
-                PaymentLinkFormat = p.PaymentLinkFormat,
+                PaymentLinkFormat = current.PaymentLinkFormat,
                 NodeAvailable = node?.Available == true,
                 NodeError = node?.Error,
                 LatestBlockOnNode = node?.LatestBlockOnNode,

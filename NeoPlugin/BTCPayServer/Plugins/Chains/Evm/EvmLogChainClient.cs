@@ -62,8 +62,8 @@ public sealed class EvmLogChainClient(ChainProfile chain, ILogger<EvmLogChainCli
         // returned.
         if (addresses.Count == 0 || watchedKeys.Count == 0)
         {
-            var resultTime = await Rpc.CallAsync("eth_getBlockByNumber", [hexTo, false], ct);
-            return new ScannedRange(to, Time(resultTime, to), []);
+            var endBlock = await Rpc.CallAsync("eth_getBlockByNumber", [hexTo, false], ct);
+            return new ScannedRange(to, Time(endBlock, to), []);
         }
         var filter = new
         {

@@ -35,8 +35,8 @@ public class ChainPaymentMethodHandler<TPlugin> : IChainPaymentMethodHandler whe
     /// </summary>
     private static readonly TimeSpan TokenCheckDeadline = TimeSpan.FromSeconds(10);
 
-    ChainRpcProvider<TPlugin> _ChainRpc;
-    AddressAllocator _Allocator;
+    private readonly ChainRpcProvider<TPlugin> _rpc;
+    private readonly AddressAllocator _allocator;
 
     public ChainPaymentMethodHandler(
         ChainPluginContext<TPlugin> pluginContext,
@@ -45,8 +45,8 @@ public class ChainPaymentMethodHandler<TPlugin> : IChainPaymentMethodHandler whe
         ChainRpcProvider<TPlugin> rpc,
         AddressAllocator allocator)
     {
-        _ChainRpc = rpc;
-        _Allocator = allocator;
+        _rpc = rpc;
+        _allocator = allocator;
         // Using one serializer for reading and writing keeps the stored JSON of configs, details
         // and payments in a single shape.
         Serializer = BlobSerializer.CreateSerializer().Serializer;
@@ -77,11 +77,11 @@ public class ChainPaymentMethodHandler<TPlugin> : IChainPaymentMethodHandler whe
     public async Task ConfigurePrompt(PaymentMethodContext context)
     {
         // Runs before any allocation, so an unavailable node does not reserve an address.
-        if (!_ChainRpc.IsAvailable(Chain.Id))
+        if (!_rpc.IsAvailable(Chain.Id))
             throw new PaymentMethodUnavailableException($"The {Chain.DisplayName} node is not available or the listener is behind.");
 
         // Bounded: this sits on the checkout path, so an unresponsive node must not hold the prompt.
-        var tokenState = await _ChainRpc.CheckTokenAsync(Chain, Method, TokenCheckDeadline);
+        var tokenState = await _rpc.CheckTokenAsync(Chain, Method, TokenCheckDeadline);
         // The null-forgiving operator relies on Problem being set whenever Verified is false; that
         // text becomes the unavailability message.
         if (!tokenState.Verified)
@@ -94,7 +94,7 @@ public class ChainPaymentMethodHandler<TPlugin> : IChainPaymentMethodHandler whe
         {
             // The factory is called for a new reference, and the allocator hands back the address
             // together with it; a null result is reported as the store having no address.
-            var shared = await _Allocator.AllocateShared(Chain, PaymentMethodId,
+            var shared = await _allocator.AllocateShared(Chain, PaymentMethodId,
                 context.Store.Id, context.InvoiceEntity.Id, config.Addresses,
                 () => SolanaAddress.NewReference(),
                 context.InvoiceEntity.InvoiceTime, context.InvoiceEntity.MonitoringExpiration);
@@ -106,9 +106,9 @@ public class ChainPaymentMethodHandler<TPlugin> : IChainPaymentMethodHandler whe
         {
             // A null result means no address could be reserved for this invoice, and checkout
             // fails with the message below.
-            destination = await _Allocator.Allocate(Chain, PaymentMethodId, context.Store.Id, context.InvoiceEntity.Id, config.Addresses,
+            destination = await _allocator.Allocate(Chain, PaymentMethodId, context.Store.Id, context.InvoiceEntity.Id, config.Addresses,
                 context.InvoiceEntity.InvoiceTime, context.InvoiceEntity.MonitoringExpiration,
-                _ChainRpc.NewestBlockSeen(Chain.Id))
+                _rpc.NewestBlockSeen(Chain.Id))
                 ?? throw new PaymentMethodUnavailableException($"Every {Method.DisplayName} address of this store is held by an open invoice or rests after a payment. Add addresses, or wait for one to free up.");
         }
 
@@ -144,7 +144,7 @@ public class ChainPaymentMethodHandler<TPlugin> : IChainPaymentMethodHandler whe
             // Replacing the input means the saved config holds the normalized form of each
             // address.
             config.Addresses = normalized;
-            var problem = await DestinationChecks.FirstProblemAsync(_ChainRpc.GetClient(Chain.Id), normalized, Method, CancellationToken.None);
+            var problem = await DestinationChecks.FirstProblemAsync(_rpc.GetClient(Chain.Id), normalized, Method, CancellationToken.None);
             if (problem is not null)
                 validationContext.ModelState.AddModelError(nameof(ChainPaymentMethodConfig.Addresses), problem);
             else
@@ -152,7 +152,7 @@ public class ChainPaymentMethodHandler<TPlugin> : IChainPaymentMethodHandler whe
                 // Bounded: a slow node must not stall the save.
                 var mismatch = normalized.Length == 0
                     ? null
-                    : await _ChainRpc.CheckTokenAsync(Chain, Method, TokenCheckDeadline) is { State: TokenCheckState.Mismatch } state ? state.Problem : null;
+                    : await _rpc.CheckTokenAsync(Chain, Method, TokenCheckDeadline) is { State: TokenCheckState.Mismatch } state ? state.Problem : null;
                 // Only a Mismatch state produces an error here; any other token state lets the
                 // save go on, and the check is skipped when there are no addresses.
                 if (mismatch != null)

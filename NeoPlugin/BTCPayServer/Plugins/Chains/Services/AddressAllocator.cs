@@ -118,8 +118,8 @@ public sealed class AddressAllocator
             // The lock is keyed by the chain id, so allocations for every payment method of the
             // chain wait on each other; hashtextextended with seed 0 turns the text into the
             // 64-bit lock key, and the lock is released when the transaction ends.
-            var currencyLockKey = $"Chains.Reservations.{chain.Id}";
-            await context.Database.ExecuteSqlInterpolatedAsync($"SELECT pg_advisory_xact_lock(hashtextextended({currencyLockKey}, 0))");
+            var lockKey = $"Chains.Reservations.{chain.Id}";
+            await context.Database.ExecuteSqlInterpolatedAsync($"SELECT pg_advisory_xact_lock(hashtextextended({lockKey}, 0))");
             // The lookup runs under the lock, so no other allocation on this chain can add this
             // invoice's row between this read and the insert below.
             var invoiceKey = InvoiceKey(pmi, invoiceId);
@@ -269,8 +269,8 @@ public sealed class AddressAllocator
             await using var transaction = await context.Database.BeginTransactionAsync();
             // This lock is keyed by the payment method id, so it makes shared allocations of one
             // payment method wait on each other.
-            var currencyLockKey = $"Chains.Reservations.{pmi}";
-            await context.Database.ExecuteSqlInterpolatedAsync($"SELECT pg_advisory_xact_lock(hashtextextended({currencyLockKey}, 0))");
+            var lockKey = $"Chains.Reservations.{pmi}";
+            await context.Database.ExecuteSqlInterpolatedAsync($"SELECT pg_advisory_xact_lock(hashtextextended({lockKey}, 0))");
 
             var invoiceKey = InvoiceKey(pmi, invoiceId);
             var exists = await context.Settings
@@ -400,7 +400,7 @@ public sealed class AddressAllocator
     internal async Task<Claim[]> OpenClaims(PaymentMethodId pmi)
     {
         await using var context = _contextFactory.CreateContext();
-        var prefix = Prefix(pmi);
+        var prefix = AddressPrefix(pmi);
         var references = ReferencePrefix(pmi);
         // Only address and reference rows are read; invoice rows duplicate these claims and are
         // left out.
@@ -582,7 +582,7 @@ public sealed class AddressAllocator
     /// The three prefixes must stay equal to the starts of the keys built above, or OpenClaims and
     /// Sweep will not match the rows.
     /// </summary>
-    private static string Prefix(PaymentMethodId pmi) => $"Chains.{pmi}.Address.";
+    private static string AddressPrefix(PaymentMethodId pmi) => $"Chains.{pmi}.Address.";
 
     private static string InvoicePrefix(PaymentMethodId pmi) => $"Chains.{pmi}.Invoice.";
 

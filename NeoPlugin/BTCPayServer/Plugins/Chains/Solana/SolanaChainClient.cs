@@ -57,7 +57,7 @@ namespace BTCPayServer.Plugins.Chains.Solana
         /// fetching it was given up on; a null entry keeps that signature from being fetched again.
         /// ScanAsync drops entries below the start of each scan.
         /// </summary>
-        private readonly ConcurrentDictionary<string, (uint Slot, JsonElement? Account)> read = new(StringComparer.Ordinal);
+        private readonly ConcurrentDictionary<string, (uint Slot, JsonElement? Transaction)> read = new(StringComparer.Ordinal);
         /// <summary>
         /// Counts, per signature, the fetches that came back empty; cleared when the transaction
         /// arrives or is given up on.
@@ -237,8 +237,8 @@ namespace BTCPayServer.Plugins.Chains.Solana
                     var first = !read.TryGetValue(signature, out var remembered);
                     // A remembered null means the fetch was given up on, and the transaction is
                     // skipped.
-                    var account = first ? await TransactionAsync(signature, slot, ct) : remembered.Account;
-                    if (account is not { } transaction)
+                    var fetched = first ? await TransactionAsync(signature, slot, ct) : remembered.Transaction;
+                    if (fetched is not { } transaction)
                         continue;
 
                     // Parse is given the wallet and the watched token hashes; only transfers into
@@ -537,7 +537,7 @@ namespace BTCPayServer.Plugins.Chains.Solana
             // Parse is asked about this one token only.
             var tokens = new HashSet<string>(StringComparer.Ordinal) { tokenHash };
             // Counts the transactions fetched on this call.
-            var read = 0;
+            var fetched = 0;
             foreach (var listed in answer.EnumerateArray())
             {
                 // Signatures without a text form, or already recorded, are not fetched.
@@ -550,14 +550,14 @@ namespace BTCPayServer.Plugins.Chains.Solana
                 if (!listed.TryGetProperty("slot", out var slotElement) || slotElement.ValueKind is not JsonValueKind.Number || slotElement.GetUInt64() < floor)
                     continue;
                 // The count bounds the transactions fetched on each look.
-                if (++read > PendingReads)
+                if (++fetched > PendingReads)
                     break;
                 // A transaction with a newer version is skipped without a log; any other node
                 // error reaches the caller.
-                JsonElement account;
+                JsonElement transaction;
                 try
                 {
-                    account = await rpc.CallAsync("getTransaction", [signature, new { commitment = Confirmed, maxSupportedTransactionVersion = MaxTransactionVersion, encoding = "json" }], ct);
+                    transaction = await rpc.CallAsync("getTransaction", [signature, new { commitment = Confirmed, maxSupportedTransactionVersion = MaxTransactionVersion, encoding = "json" }], ct);
                 }
                 catch (Exception error) when (JsonRpcClient.RpcError(error) is { Code: UnsupportedTransactionVersion })
                 {
@@ -565,10 +565,10 @@ namespace BTCPayServer.Plugins.Chains.Solana
                 }
                 // The node may list a transaction before returning it; it is looked at again on a
                 // later call.
-                if (account.ValueKind != JsonValueKind.Object)
+                if (transaction.ValueKind != JsonValueKind.Object)
                     continue;
                 // The transaction must pay the wallet and name the reference among its accounts.
-                var payment = SolanaTransfers.Parse(account, wallet, tokens);
+                var payment = SolanaTransfers.Parse(transaction, wallet, tokens);
                 if (payment.Incoming.Count > 0 && payment.Accounts.Contains(reference, StringComparer.Ordinal))
                     return signature;
             }
