@@ -20,5 +20,5 @@ public interface IChainPaymentMethodHandler : IPaymentMethodHandler
     /// <summary>
     /// Parses persisted payment details into a <see cref="ChainPaymentData"/>.
     /// </summary>
-    ChainPaymentData ParsePaymentDetails(JToken details);
+    new ChainPaymentData ParsePaymentDetails(JToken details);
 }
